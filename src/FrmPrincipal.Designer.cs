@@ -129,9 +129,11 @@ namespace CARGARAPIDA
             this.KeyPreview = true;
             this.MaximizeBox = false;
             this.Name = "FrmPrincipal";
+            this.ShowInTaskbar = false;
             this.Text = "Carga Rápida     <ESC> p/ Sair";
             this.Load += new System.EventHandler(this.FrmPrincipal_Load);
             this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.FrmPrincipal_KeyDown);
+            this.Resize += new System.EventHandler(this.FrmPrincipal_Resize);
             this.contextMenuStrip1.ResumeLayout(false);
             this.tabDados.ResumeLayout(false);
             this.tabPage1.ResumeLayout(false);
