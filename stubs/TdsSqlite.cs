@@ -191,21 +191,13 @@ class TdsSqlite
         byte[] b = r.ReadBytes(r.ReadByte());
         if (b.Length == 0)
             return DBNull.Value;
-        switch (tipo)
-        {
-            case 0x26: // INTN
-                return b.Length == 8 ? BitConverter.ToInt64(b, 0) : b.Length == 4 ? BitConverter.ToInt32(b, 0) : b.Length == 2 ? BitConverter.ToInt16(b, 0) : b[0];
-            case 0x68: // BITN
-                return b[0] != 0;
-            case 0x6D: // FLTN
-                return b.Length == 8 ? BitConverter.ToDouble(b, 0) : BitConverter.ToSingle(b, 0);
-            case 0x6F: // DATETIMN
-                return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(b, 4) * 10 / 3.0));
-            default: // DECIMALN / NUMERICN: sinal e magnitude
-                byte[] m = new byte[16];
-                Array.Copy(b, 1, m, 0, b.Length - 1);
-                return new decimal(BitConverter.ToInt32(m, 0), BitConverter.ToInt32(m, 4), BitConverter.ToInt32(m, 8), b[0] == 0, escala);
-        }
+        if (tipo == 0x26) // INTN
+            return b.Length == 8 ? BitConverter.ToInt64(b, 0) : (object)BitConverter.ToInt32(b, 0);
+        if (tipo == 0x6F) // DATETIMN
+            return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(b, 4) * 10 / 3.0));
+        byte[] m = new byte[16]; // DECIMALN / NUMERICN: sinal e magnitude
+        Array.Copy(b, 1, m, 0, b.Length - 1);
+        return new decimal(BitConverter.ToInt32(m, 0), BitConverter.ToInt32(m, 4), BitConverter.ToInt32(m, 8), b[0] == 0, escala);
     }
 
     static void Executar(SqliteConnection db, string sql, List<SqliteParameter> parametros, BinaryWriter w, bool rpc)
@@ -258,10 +250,10 @@ class TdsSqlite
         for (int i = 0; i < n; i++)
         {
             string declarado = (rd.GetDataTypeName(i) ?? "").ToUpper();
-            if (declarado == "")
-                declarado = rd.GetFieldType(i) == typeof(long) ? "BIGINT" : rd.GetFieldType(i) == typeof(double) ? "FLOAT" : "";
+            if (declarado == "" && rd.GetFieldType(i) == typeof(long))
+                declarado = "BIGINT";
             tipos[i] = declarado.Contains("BIGINT") ? 'L' : declarado.Contains("INT") ? 'I' : declarado.Contains("DEC") || declarado.Contains("NUM") ? 'D'
-                : declarado.Contains("FLOA") || declarado.Contains("REAL") ? 'F' : declarado.Contains("DATE") ? 'T' : 'S';
+                : declarado.Contains("DATE") ? 'T' : 'S';
             int virgula = declarado.IndexOf(',');
             escalas[i] = (byte)(virgula > 0 ? int.Parse(declarado.Substring(virgula + 1).TrimEnd(')', ' ')) : 0);
             w.Write(0);
@@ -271,7 +263,6 @@ class TdsSqlite
                 case 'L': w.Write(new byte[] { 0x26, 8 }); break;
                 case 'I': w.Write(new byte[] { 0x26, 4 }); break;
                 case 'D': w.Write(new byte[] { 0x6A, 9, 18, escalas[i] }); break;
-                case 'F': w.Write(new byte[] { 0x6D, 8 }); break;
                 case 'T': w.Write(new byte[] { 0x6F, 8 }); break;
                 default: w.Write(new byte[] { 0xE7, 0x40, 0x1F, 9, 4, 0xD0, 0, 0x34 }); break;
             }
@@ -301,7 +292,6 @@ class TdsSqlite
                         w.Write((byte)(d < 0 ? 0 : 1));
                         w.Write((long)(Math.Abs(d) * (decimal)Math.Pow(10, escalas[i])));
                         break;
-                    case 'F': w.Write((byte)8); w.Write(Convert.ToDouble(v)); break;
                     case 'T':
                         DateTime t = Convert.ToDateTime(v);
                         w.Write((byte)8);
