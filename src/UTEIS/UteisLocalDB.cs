@@ -23,7 +23,7 @@ namespace UTEIS
         /// <param name="tabelas">nomes das tabelas</param>
         public static bool AtualizarTabelasLocais(string condicao, ArrayList tabelas)
         {
-            try
+            return Executar("", delegate
             {
                 foreach (string tabela in tabelas)
                 {
@@ -40,17 +40,7 @@ namespace UTEIS
                         }
                     }
                 }
-                return true;
-            }
-            catch (Exception ee)
-            {
-                UteisForms.ArquivoLog(ArquivoNotasErro, ee.Message);
-                return false;
-            }
-            finally
-            {
-                ConexaoSql.SetarConexao = "1";
-            }
+            });
         }
 
         /// <summary>
@@ -59,7 +49,7 @@ namespace UTEIS
         /// </summary>
         public static bool CargaTXT_Produto(string caminho)
         {
-            try
+            return Executar(caminho + ": ", delegate
             {
                 ConexaoSql.SetarConexao = "2";
                 using (SqlConnection local = new ConexaoSql().Open())
@@ -82,17 +72,7 @@ namespace UTEIS
                     }
                     tran.Commit();
                 }
-                return true;
-            }
-            catch (Exception ee)
-            {
-                UteisForms.ArquivoLog(ArquivoNotasErro, caminho + ": " + ee.Message);
-                return false;
-            }
-            finally
-            {
-                ConexaoSql.SetarConexao = "1";
-            }
+            });
         }
 
         /// <summary>
@@ -101,7 +81,7 @@ namespace UTEIS
         /// </summary>
         public static bool EnviarVendasServidor()
         {
-            try
+            return Executar("", delegate
             {
                 ConexaoSql.SetarConexao = "2";
                 using (SqlConnection local = new ConexaoSql().Open())
@@ -126,11 +106,20 @@ namespace UTEIS
                             }
                     }
                 }
+            });
+        }
+
+        // Roda a acao; um erro vai para o log e da false. A conexao volta sempre ao servidor ("1").
+        private static bool Executar(string contexto, Action acao)
+        {
+            try
+            {
+                acao();
                 return true;
             }
             catch (Exception ee)
             {
-                UteisForms.ArquivoLog(ArquivoNotasErro, ee.Message);
+                UteisForms.ArquivoLog(ArquivoNotasErro, contexto + ee.Message);
                 return false;
             }
             finally
