@@ -103,7 +103,7 @@ class TdsSqlite
                     Enviar(rede, saida.ToArray());
                 }
             }
-            catch (IOException) { }
+            catch (Exception) { } // conexao fechada ou pedido que este stand-in nao entende
         }
     }
 
