@@ -94,10 +94,18 @@ public class Testes
         return typeof(FrmPrincipal).GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
     }
 
+    // The form without its tray icon: under Mono an icon left to the finalizer hangs the runner's exit.
+    static FrmPrincipal Novo()
+    {
+        FrmPrincipal form = new FrmPrincipal();
+        ((NotifyIcon)Campo(form, "notifyIcon1")).Visible = false;
+        return form;
+    }
+
     // The program's start: the form's Load, through Show, and the events that follow.
     static FrmPrincipal Iniciar()
     {
-        FrmPrincipal form = new FrmPrincipal();
+        FrmPrincipal form = Novo();
         form.Show();
         Application.DoEvents();
         return form;
@@ -112,7 +120,7 @@ public class Testes
     // One pass of the timer; gives the history list.
     static string Verificar()
     {
-        using (FrmPrincipal form = new FrmPrincipal())
+        using (FrmPrincipal form = Novo())
         {
             form.verificaArquivos();
             Assert.AreEqual("1", ConexaoSql.SetarConexao);
