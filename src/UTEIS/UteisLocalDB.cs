@@ -25,20 +25,18 @@ namespace UTEIS
         {
             return Executar("", delegate
             {
-                foreach (string tabela in tabelas)
+                ConexaoSql.SetarConexao = "1";
+                using (SqlConnection servidor = new ConexaoSql().Open())
                 {
-                    ConexaoSql.SetarConexao = "1";
-                    using (SqlConnection servidor = new ConexaoSql().Open())
-                    {
-                        ConexaoSql.SetarConexao = "2";
-                        using (SqlConnection local = new ConexaoSql().Open())
-                        using (SqlTransaction tran = local.BeginTransaction())
-                        {
-                            new SqlCommand("DELETE FROM " + tabela, local, tran).ExecuteNonQuery();
-                            CopiarLinhas(new SqlCommand("SELECT * FROM " + tabela + (condicao == "" ? "" : " WHERE " + condicao), servidor), tran, tabela);
-                            tran.Commit();
-                        }
-                    }
+                    ConexaoSql.SetarConexao = "2";
+                    using (SqlConnection local = new ConexaoSql().Open())
+                        foreach (string tabela in tabelas)
+                            using (SqlTransaction tran = local.BeginTransaction())
+                            {
+                                new SqlCommand("DELETE FROM " + tabela, local, tran).ExecuteNonQuery();
+                                CopiarLinhas(new SqlCommand("SELECT * FROM " + tabela + (condicao == "" ? "" : " WHERE " + condicao), servidor), tran, tabela);
+                                tran.Commit();
+                            }
                 }
             });
         }
