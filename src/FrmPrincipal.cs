@@ -172,6 +172,10 @@ namespace CARGARAPIDA
                             caminho_carga_produto = conf.ValorParametro;
                     }
                 }
+                // TempoConsulta is in milliseconds as read from the tempo_carga_produtos parameter,
+                // e.g. 60000 gives one pass per minute; if the parameter is absent it stays 0, and
+                // Interval rejects values below 1 with an exception that the catch below handles.
+                timeNFCe.Interval = TempoConsulta;
             }
             catch (Exception ee)
             {
@@ -184,10 +188,6 @@ namespace CARGARAPIDA
 
 
             timeNFCe.Enabled = true;
-            // TempoConsulta is in milliseconds as read from the tempo_carga_produtos parameter,
-            // e.g. 60000 gives one pass per minute; if the parameter is absent it stays 0, and
-            // Interval rejects values below 1 with an exception here, outside the try.
-            timeNFCe.Interval = TempoConsulta;
         }
         /// <summary>
         /// Evento do timer, faz a chmada do metodo verificaArquivos.

@@ -159,6 +159,18 @@ public class Testes
     }
 
     [Test]
+    public void SemTempoDeCargaFicaNoLogETermina()
+    {
+        Sql("servidor", "DELETE FROM CONFIG");
+        using (FrmPrincipal form = Novo())
+        {
+            typeof(FrmPrincipal).GetMethod("FrmPrincipal_Load", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
+            Assert.IsFalse(((Timer)Campo(form, "timeNFCe")).Enabled);
+        }
+        StringAssert.Contains("Interval", File.ReadAllText(Log));
+    }
+
+    [Test]
     public void SemConfigXmlAvisaETermina()
     {
         File.Delete(Pasta + "config.xml");
