@@ -94,7 +94,7 @@ namespace CARGARAPIDA
                 // database; the finally block puts it back to the server connection even when a
                 // download throws, because other code reads this static setting.
                 ConexaoSql.SetarConexao = "2"; //local
-                bool tabela = cs.BaixarTabelas(login, senha, empresa, local);
+                cs.BaixarTabelas(login, senha, empresa, local);
                 cs.BaixarTabelasRejeitadas(login, senha, empresa, local);
                 ConexaoSql.SetarConexao = "1"; //servidor
 
@@ -323,7 +323,6 @@ namespace CARGARAPIDA
                     foreach (string arquivo in arquivosCargaTXT)
                     {
 
-                        FileInfo arquivoTXT = new FileInfo(arquivo);
                         if (File.Exists(arquivo)) // caso o arquivo exista
                         {
                             // A file is deleted only after its load succeeds, so a failing file is
@@ -344,7 +343,6 @@ namespace CARGARAPIDA
                 foreach (string arquivo in arquivosVendaTXT)
                 {
 
-                    FileInfo arquivoTXT = new FileInfo(arquivo);
                     if (File.Exists(arquivo)) // caso o arquivo exista
                     {
                         if (EnviarVendas())
@@ -417,7 +415,6 @@ namespace CARGARAPIDA
         {
             try
             {
-                FileInfo fileConfigXML = new FileInfo(ArquivoConfigXML);
                 if (!File.Exists(ArquivoConfigXML))// caso o arquivo nao exista
                 {
                     MessageBox.Show("Ocorreu um erro ao tentar abrir o CARGARÁPIDA" + "\nArquivo config.xml não foi encontrado.", "Atenção", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -432,10 +429,8 @@ namespace CARGARAPIDA
                 // config.xml must have a Config root whose first child is the connection type and
                 // second child the default company id; a missing node or a non-numeric id throws
                 // to the caller.
-                String Linha1 = xDoc.SelectSingleNode("Config").ChildNodes[0].InnerText;//obtem o tipo de conexao
-                tipoConexao_arqXML = Linha1;
-                String Linha2 = xDoc.SelectSingleNode("Config").ChildNodes[1].InnerText;//obtem a empresa padrao
-                IdEmpresaPadrao = Convert.ToInt32(Linha2);
+                tipoConexao_arqXML = xDoc.SelectSingleNode("Config").ChildNodes[0].InnerText;//obtem o tipo de conexao
+                IdEmpresaPadrao = Convert.ToInt32(xDoc.SelectSingleNode("Config").ChildNodes[1].InnerText);//obtem a empresa padrao
             }
             catch (Exception)
             {

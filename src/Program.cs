@@ -14,9 +14,6 @@ namespace CARGARAPIDA
         [STAThread]
         static void Main()
         {
-            string ArquivoNotasErro = Application.StartupPath + @"\LogCargaRapidaErros.txt";
-            string ArquivoConfigEXE = Application.StartupPath + @"\Diamante NFCe.exe.config";
-            string ArquivoConfigCARGA = Application.StartupPath + @"\CARGARAPIDA.exe.config";
             // The server connection is selected before the form loads so startup queries go to the
             // server.
             ConexaoSql.SetarConexao = "1";
